@@ -65,16 +65,16 @@ namespace tor_NEWNYM {
             
             // AUTHENTICATE to server
             sender.Send(Encoding.ASCII.GetBytes("AUTHENTICATE \"CONTROL_PASSWORD\"\n"));
-            byte[] receieved_data = new byte[ 1024 ];
-            int receieved_data_length = sender.Receive(receieved_data);
-            string send_status = Encoding.ASCII.GetString(receieved_data, 0, receieved_data_length);
+            byte[] received_data = new byte[ 1024 ];
+            int received_data_length = sender.Receive(received_data);
+            string send_status = Encoding.ASCII.GetString(received_data, 0, received_data_length);
 
             if (send_status.Contains("250")) {
                 // SIGNAL NEWNYM to server
                 sender.Send(Encoding.ASCII.GetBytes("SIGNAL NEWNYM\r\n"));
-                receieved_data = new byte[ 1024 ];
-                receieved_data_length = sender.Receive(receieved_data);
-                send_status = Encoding.ASCII.GetString(receieved_data, 0, receieved_data_length);
+                received_data = new byte[ 1024 ];
+                received_data_length = sender.Receive(received_data);
+                send_status = Encoding.ASCII.GetString(received_data, 0, received_data_length);
                 if (!send_status.Contains("250")) {
                     Console.WriteLine("Unable to signal new user to server.");
                     sender.Shutdown(SocketShutdown.Both);
